@@ -1,0 +1,36 @@
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Security.Cryptography.X509Certificates;
+
+using Siebel;
+using Siebel.Order;
+using Siebel.ProductCatalog;
+using Siebel.Customer;
+
+using RestSharp;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+using NLog;
+
+using Renci.SshNet;
+using Renci.SshNet.Sftp;
+
+
+namespace TordaDor
+{
+    /// <summary>
+    /// Plain data holder with no validation; every property may be null and callers must check
+    /// before use.
+    /// </summary>
+    public class DealerInfo
+    {
+        public string DealerId { get; set; }
+        public string DealerName { get; set; }
+        public string DealerCSM { get; set; }
+        /// <summary>
+        /// Holds the CRM account's row id, kept separate from DealerId.
+        /// </summary>
+        public string AccountRowId { get; set; }
+    }
+}
