@@ -2,10 +2,6 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Security.Cryptography.X509Certificates;
 
-using Siebel;
-using Siebel.Order;
-using Siebel.ProductCatalog;
-using Siebel.Customer;
 
 using RestSharp;
 using Newtonsoft.Json;
