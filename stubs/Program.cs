@@ -19,6 +19,7 @@ namespace TordaDor.Stubs
 
             Seed seed = new Seed(seedFile);
             new TdsServer(seed).Start(tdsPort);
+            new HttpStubs(seed).Start(httpPort);
             Log("stand-ins ready: TDS on 127.0.0.1:" + tdsPort + ", HTTP on 127.0.0.1:" + httpPort);
             Thread.Sleep(Timeout.Infinite);
         }
