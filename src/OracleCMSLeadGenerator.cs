@@ -74,6 +74,13 @@ namespace TordaDor
             try
             {
                 reponseData = CreateLead(Lead);
+                AuthenticateService();
+                DealerInfo dealerInfo = GetOracleDealerInfo(String.IsNullOrEmpty(Lead.DealerID) ? defaultDealerId : Lead.DealerID);
+                String leadLink = CreateLeadRest(MapFieldNameWithValueField(Lead, dealerInfo));
+                if (Lead.RequestType == Config.Industrial)
+                {
+                    CreateActivityIndustrial(LookupUserId(Config.OracleTaskIndustrialAssignedTo), dealerInfo?.DealerName, leadLink, Lead.Company);
+                }
             }
             #region Database Exception handling
             catch (Exception ex)
@@ -312,6 +319,7 @@ namespace TordaDor
                     StreamReader activityReadStream = new StreamReader(activityReceiveStream);
                     string respJsonString = activityReadStream.ReadToEnd();
                 }
+                activityGetResponse.Close();
             }
             catch (Exception ex)
             {
@@ -387,6 +395,7 @@ namespace TordaDor
                         id = parsedResponse.Users[0].Id.ToString();
                     }
                 }
+                webresponse.Close();
 
                 return id;
 
@@ -467,6 +476,7 @@ namespace TordaDor
 
 
                 }
+                webresponse.Close();
                 return contactId;
 
             }
@@ -666,6 +676,7 @@ namespace TordaDor
                     }
 
                 }
+                webresponse.Close();
                 
 
 
@@ -724,6 +735,7 @@ namespace TordaDor
                     string jsonResponse = readStream.ReadToEnd();
                     this.jSessionCookie = sessionCookie;
                 }
+                webresponse.Close();
 
                 return sessionCookie;
 
