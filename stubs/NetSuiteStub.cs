@@ -30,8 +30,8 @@ namespace TordaDor.Stubs
                 HttpStubs.Reply(context, 401, new { error = new { code = "INVALID_LOGIN_ATTEMPT", message = failure } });
                 return;
             }
-            Dictionary<string, string> customer = HttpStubs.Fields(JsonDocument.Parse(body).RootElement);
-            Program.Log("NetSuite customer " + seed.Insert("NetSuiteCustomers", "id", customer) + ": " + HttpStubs.Json(customer));
+            JsonElement customer = JsonDocument.Parse(body).RootElement;
+            Program.Log("NetSuite customer " + seed.Insert("NetSuiteCustomers", "id", HttpStubs.Fields(customer)) + ": " + HttpStubs.Json(customer));
             HttpStubs.Reply(context, 204, null);
         }
 
