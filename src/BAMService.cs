@@ -131,7 +131,7 @@ namespace TordaDor
                 // the application, not just this client.
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 var request = new RestRequest(Method.POST);
-                // RestSharp 106.7 and later leave JsonSerializer unset; the log lines below read it.
+                // RestSharp 106.10 and 106.15 leave JsonSerializer unset; the log lines below read it.
                 request.JsonSerializer = new RestSharp.Serialization.Json.JsonSerializer();
 
                 // PayLoad also stores the JSON in the public body property as a side effect.

@@ -30,6 +30,7 @@ namespace TordaDor.Tests
         public static Settings ConnectionString(string name, string value)
         {
             ConnectionStringSettings setting = ConfigurationManager.ConnectionStrings[name];
+            // Mono keeps the element's read-only flag in the field readOnly.
             typeof(ConfigurationElement).GetField("readOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(setting, false);
             string old = setting.ConnectionString;
             setting.ConnectionString = value;
