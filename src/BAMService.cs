@@ -269,9 +269,9 @@ namespace TordaDor
             if (!string.IsNullOrEmpty(lead.FirstName))
             {
                 strFirstName = lead.FirstName;
-                // "\r\n" must be removed before the lone "\r" and "\n" replacements, or the pair
-                // would turn into two spaces instead of being dropped.
-                strFirstName = strFirstName.Replace("\r\n", string.Empty);
+                // "\r\n" must be replaced before the lone "\r" and "\n" replacements, or the pair
+                // would turn into two spaces instead of one.
+                strFirstName = strFirstName.Replace("\r\n", " ");
                 strFirstName = strFirstName.Replace("\f", string.Empty);
                 strFirstName = strFirstName.Replace("\n", " ");
                 strFirstName = strFirstName.Replace("\r", " ");
@@ -283,7 +283,7 @@ namespace TordaDor
             if (!string.IsNullOrEmpty(lead.LastName))
             {
                 strLastName = lead.LastName;
-                strLastName = strLastName.Replace("\r\n", string.Empty);
+                strLastName = strLastName.Replace("\r\n", " ");
                 strLastName = strLastName.Replace("\f", string.Empty);
                 strLastName = strLastName.Replace("\n", " ");
                 strLastName = strLastName.Replace("\r", " ");
@@ -295,7 +295,7 @@ namespace TordaDor
             if (!string.IsNullOrEmpty(lead.Notes))
             {
                 strComments = lead.Notes;
-                strComments = strComments.Replace("\r\n", string.Empty);
+                strComments = strComments.Replace("\r\n", " ");
                 strComments = strComments.Replace("\f", string.Empty);
                 strComments = strComments.Replace("\n", " ");
                 strComments = strComments.Replace("\r", " ");
@@ -304,8 +304,6 @@ namespace TordaDor
                 strComments = strComments.Replace("\\", string.Empty);
             }
 
-            // A last name is sent only with a first name; a lead with only a last name goes out
-            // with an empty name.
             if (strFirstName != "")
             {
                 strFullName = strFirstName;
@@ -314,6 +312,10 @@ namespace TordaDor
                 {
                     strFullName = strFullName + " " + strLastName;
                 }
+            }
+            else
+            {
+                strFullName = strLastName;
             }
 
             if (!string.IsNullOrEmpty(lead.Phone))

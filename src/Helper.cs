@@ -43,6 +43,7 @@ namespace TordaDor
 
                 sc.Port = smtpSection.Network.Port;
                 sc.Send(msg);
+                sc.Dispose();
             }
             catch (Exception ex)
             {

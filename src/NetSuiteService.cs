@@ -118,7 +118,7 @@ namespace TordaDor
                 IRestResponse response = client.Execute(request);
                 string responseString = response.Content;
 
-                if (response.StatusDescription.ToLower() == "no content")
+                if (response.StatusCode == System.Net.HttpStatusCode.NoContent)
                 {
                     status = true;
                     logger.Info(LeadGuid + " - TordaDor.NetSuiteService_PostCustomer: Netsuite worked - " + responseString);
@@ -204,6 +204,7 @@ namespace TordaDor
             byte[] uintBuffer = new byte[20];
 
             rng.GetBytes(uintBuffer);
+            rng.Dispose();
             int randomNumber = Math.Abs(BitConverter.ToInt32(uintBuffer, 0));
             return randomNumber.ToString();
         }
@@ -286,7 +287,7 @@ namespace TordaDor
               "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +
-              "\n      \"id\": 6 " +
+              "\n      \"id\": " + root.entityStatus_id + " " +
               "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +
@@ -331,7 +332,7 @@ namespace TordaDor
               "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +
-              "\n    \"Purpose\": \"Resedential\", " +
+              "\n    \"Purpose\": \"" + JsonText(root.Purpose) + "\", " +
               "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +
@@ -343,7 +344,7 @@ namespace TordaDor
               "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +
-              "\n    \"PreferredMethodofCommunication\": \"email\", " +
+              "\n    \"PreferredMethodofCommunication\": \"" + JsonText(root.PreferredMethodofCommunication) + "\", " +
               "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +

@@ -491,6 +491,7 @@ namespace TordaDor
                 sBody = sBody + "\nError Inner Exception Message: " + innerMessage;
 
                 sBody = sBody + "\n\nError Stack Trace:" + ex.StackTrace;
+                dataHandler.SendErrorEmail(sBody, Config.OracleErrorEmailSubject + ": CreateLeadRest Failed");
 
                 return null;
             }
@@ -565,6 +566,7 @@ namespace TordaDor
             // The process needs write access there.
             File.AppendAllText(HttpRuntime.AppDomainAppPath + "\\App_Data\\LeadsMelmevikComLog.txt",
                             " Still inside CreateLeadRest(oracleNameValues); Got streamreader content : " + jsonResponse +  webresponse.StatusCode + DateTime.Now.ToLongDateString() + Environment.NewLine);
+            webresponse.Close();
 
             dynamic parsedResponse = JObject.Parse(jsonResponse);
             contactId = parsedResponse.Leads[0].links.self.href.ToString();
@@ -694,6 +696,7 @@ namespace TordaDor
                 sBody = sBody + "\nError Inner Exception Message: " + innerMessage;
 
                 sBody = sBody + "\n\nError Stack Trace:" + ex.StackTrace;
+                dataHandler.SendErrorEmail(sBody, Config.OracleErrorEmailSubject + ": GetOracleDealerInfo Failed");
 
                 return null;
             }
@@ -750,6 +753,7 @@ namespace TordaDor
                 string innerMessage = ex.InnerException != null ? ex.InnerException.Message : "";
                 sBody = sBody + "<br/>Error Inner Exception Message: " + innerMessage;
                 sBody = sBody + "<br/>Error Stack Trace:" + ex.StackTrace;
+                dataHandler.SendErrorEmail(sBody, Config.OracleErrorEmailSubject + ": AuthenticateService Failed");
                 return null;
             }
 

@@ -27,7 +27,7 @@ namespace TordaDor.Tests
             new Service().SendLeadToBam(lead, "a token that DEV does not use");
 
             string delivered = Assert.Single(StandIns.Lines("BAM lead", "\"name\":\"" + lead.FirstName + " Last\""));
-            Assert.Contains("\"comments\":\"Hithere\"", delivered);
+            Assert.Contains("\"comments\":\"Hi there\"", delivered);
             Assert.Contains("\"phone\":\"555 123 4567\"", delivered);
             Assert.Contains("\"postalCode\":\"60062\"", delivered);
             Assert.Empty(StandIns.Lines("BAM refused", lead.FirstName));

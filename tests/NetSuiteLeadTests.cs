@@ -35,6 +35,24 @@ namespace TordaDor.Tests
         }
 
         [Fact]
+        public void CustomerCarriesTheLeadsPurposeAndContactMethodAndTheConfiguredStatus()
+        {
+            RequestData lead = Lead();
+            lead.Purpose = "Commercial";
+            lead.PreferredMethodofCommunication = "phone";
+
+            using (Settings.AppSetting("entityStatus_id", "13"))
+            {
+                Assert.True(new Service().CreateNetSuiteLead(lead, "Lakeside Water", 3));
+            }
+
+            string customer = Assert.Single(StandIns.Lines("NetSuite customer", "\"firstName\":\"" + lead.FirstName + "\""));
+            Assert.Contains("\"entityStatus\":{\"id\":13}", customer);
+            Assert.Contains("\"Purpose\":\"Commercial\"", customer);
+            Assert.Contains("\"PreferredMethodofCommunication\":\"phone\"", customer);
+        }
+
+        [Fact]
         public void WrongConsumerSecretIsRefusedAndNothingReachesNetSuite()
         {
             RequestData lead = Lead();
