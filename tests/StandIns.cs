@@ -8,7 +8,7 @@ using System.Threading;
 namespace TordaDor.Tests
 {
     /// <summary>
-    /// What the stand-ins and the mail sink that test.sh starts have received: the stand-ins'
+    /// What the stand-ins and the mail sink that run.sh starts have received: the stand-ins'
     /// output lines and the mails in the sink's Maildir, both under .run/.
     /// </summary>
     public static class StandIns
