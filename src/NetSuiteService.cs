@@ -41,7 +41,7 @@ namespace TordaDor
 
         private string token_secret { get; set; }
 
-        private string entityStatus_id1 { get; set; }
+        private string entityStatus_id { get; set; }
 
         private string urlPost { get; set; }
 
@@ -60,7 +60,7 @@ namespace TordaDor
             oauth_version = ConfigurationManager.AppSettings["oauth_version"];
             consumer_secret = ConfigurationManager.AppSettings["consumer_secret"];
             token_secret = ConfigurationManager.AppSettings["token_secret"];
-            entityStatus_id1 = ConfigurationManager.AppSettings["entityStatus_id"];
+            entityStatus_id = ConfigurationManager.AppSettings["entityStatus_id"];
             urlPost = ConfigurationManager.AppSettings["urlPost"];
             LeadGuid = strLeadGuid;
 
@@ -138,7 +138,7 @@ namespace TordaDor
             return status;
 
         }
-        public string generateSignature(string httpMethod, string timestamp, string nonce, SortedDictionary<string, string> data, string url1)
+        public string generateSignature(string httpMethod, string timestamp, string nonce, SortedDictionary<string, string> data, string url)
         {
             SortedDictionary<string, string> parameters = new SortedDictionary<string, string>{
                 {"oauth_consumer_key", oauth_consumer_key },
@@ -153,7 +153,7 @@ namespace TordaDor
             normUrl = normUrl.ToUpper();
             normUrl += "&";
 
-            String encodedURL = Uri.EscapeDataString(url1);
+            String encodedURL = Uri.EscapeDataString(url);
 
             normUrl += encodedURL;
             normUrl += "&";
@@ -238,33 +238,33 @@ namespace TordaDor
             {
                 areaofInterest = leadRoot.Interest;
             }
-            var obj1 = new NetSuiteRoot();
-            obj1.entityStatus_id = Int32.Parse(entityStatus_id1);
-            obj1.firstName = leadRoot.FirstName;
-            obj1.lastName = leadRoot.LastName;
-            obj1.email = leadRoot.EmailAddress;
-            obj1.phone = leadRoot.Phone;
-            obj1.addressline1 = leadRoot.Address;
-            obj1.addressline2 = "";
-            obj1.zipcode = leadRoot.PostalCode;
-            obj1.category = 1;
-            obj1.subsidiary = subsidiary;
-            obj1.receivepromotions = receivepromotions;
-            obj1.Purpose = purpose;
-            obj1.SelectaProduct = "";
-            obj1.AreaofInterest = getInterestTypeValue(areaofInterest);
-            obj1.PreferredMethodofCommunication = preferredMethodofCommunication;
-            obj1.message = leadRoot.Notes;
-            obj1.SserviceDate = "";
-            obj1.SserviceTime = "";
-            obj1.addressBook_addr1 = leadRoot.Address;
-            obj1.addressBook_city = leadRoot.City;
-            obj1.addressBook_refName = "United States";
-            obj1.addressBook_state = leadRoot.State;
-            obj1.addressBook_zip = leadRoot.PostalCode;
-            obj1.addressBook_defaultBilling = true;
-            obj1.addressBook_defaultShipping = true;
-            return obj1;
+            var root = new NetSuiteRoot();
+            root.entityStatus_id = Int32.Parse(entityStatus_id);
+            root.firstName = leadRoot.FirstName;
+            root.lastName = leadRoot.LastName;
+            root.email = leadRoot.EmailAddress;
+            root.phone = leadRoot.Phone;
+            root.addressline1 = leadRoot.Address;
+            root.addressline2 = "";
+            root.zipcode = leadRoot.PostalCode;
+            root.category = 1;
+            root.subsidiary = subsidiary;
+            root.receivepromotions = receivepromotions;
+            root.Purpose = purpose;
+            root.SelectaProduct = "";
+            root.AreaofInterest = getInterestTypeValue(areaofInterest);
+            root.PreferredMethodofCommunication = preferredMethodofCommunication;
+            root.message = leadRoot.Notes;
+            root.SserviceDate = "";
+            root.SserviceTime = "";
+            root.addressBook_addr1 = leadRoot.Address;
+            root.addressBook_city = leadRoot.City;
+            root.addressBook_refName = "United States";
+            root.addressBook_state = leadRoot.State;
+            root.addressBook_zip = leadRoot.PostalCode;
+            root.addressBook_defaultBilling = true;
+            root.addressBook_defaultShipping = true;
+            return root;
         }
 
         private static string JsonText(string value)
@@ -276,7 +276,7 @@ namespace TordaDor
         {
             var root = netSuiteRoot(leadRoot, dealerTitle, subsidiary);
 
-            string adressbook_defaultbilling = Convert.ToString(root.addressBook_defaultBilling).ToLower();
+            string addressBook_defaultBilling = Convert.ToString(root.addressBook_defaultBilling).ToLower();
             string addressBook_defaultShipping = Convert.ToString(root.addressBook_defaultShipping).ToLower();
 
             string postdata = "{\r\n            " +
@@ -402,11 +402,11 @@ namespace TordaDor
               "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +
-              "\n         \"defaultBilling\": " + adressbook_defaultbilling.ToLower() + ", " +
+              "\n         \"defaultBilling\": " + addressBook_defaultBilling + ", " +
               "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +
-              "\n         \"defaultShipping\": " + addressBook_defaultShipping.ToLower() + "\n\r\n            " +
+              "\n         \"defaultShipping\": " + addressBook_defaultShipping + "\n\r\n            " +
               "\n                    \r\n            " +
               "\n\r\n            " +
               "\n        }]\r\n            " +
@@ -450,7 +450,6 @@ namespace TordaDor
             //send to table
             myAdapter = new SqlDataAdapter();
             myAdapter.SelectCommand = myCommand;
-            ds = new DataSet();
             myAdapter.Fill(ds);
 
             //clean up
@@ -464,8 +463,7 @@ namespace TordaDor
             int val = Int32.Parse(ConfigurationManager.AppSettings["interestValue"]);
             try
             {
-                DataSet ds = new DataSet();
-                ds = GetNetSuiteDealerInterestType(InterestDescription);
+                DataSet ds = GetNetSuiteDealerInterestType(InterestDescription);
                 if (ds.Tables[0].Rows.Count > 0)
                 {
                     foreach (DataRow dr in ds.Tables[0].Rows)
