@@ -38,7 +38,7 @@ namespace TordaDor
         /// The recipients argument is not read here; error mail goes through Helper using only the
         /// dealer ID.
         /// </summary>
-        public BamService(string environment, RequestData l, string token, string recipients, string strLeadGuid, string strDealerID)
+        public BamService(string environment, RequestData lead, string token, string recipients, string strLeadGuid, string strDealerID)
         {
             LeadGuid = strLeadGuid;
             // Any environment other than "PROD", including "STG", posts to the dev endpoint.
@@ -47,33 +47,30 @@ namespace TordaDor
             {
                 BamEndPoint = ConfigurationManager.AppSettings["BamProdEndPoint"];
             }
-            
-            // The subject is built but not passed on; Helper receives its own subject suffix
-            // instead.
-            string strEmailSubject = "Error Sending lead to Bamv2 for dealer : " + strDealerID;
+
             string strMessage = String.Empty;
 
             // Every value is HTML-encoded because the summary is sent as an HTML e-mail body with
             // "<br/>" line breaks; a null field encodes to an empty string.
-            strMessage += "FirstName : " + HttpUtility.HtmlEncode(l.FirstName) + "<br/>\n";
-            strMessage += "LastName : " + HttpUtility.HtmlEncode(l.LastName) + "<br/>\n";
-            strMessage += "EmailAddress : " + HttpUtility.HtmlEncode(l.EmailAddress) + "<br/>\n";
-            strMessage += "DigitalPlatformId : " + HttpUtility.HtmlEncode(l.DigitalPlatformId) + "<br/>\n";
-            strMessage += "Phone : " + HttpUtility.HtmlEncode(l.Phone) + "<br/>\n";
-            strMessage += "Address : " + HttpUtility.HtmlEncode(l.Address) + "<br/>\n";
-            strMessage += "City : " + HttpUtility.HtmlEncode(l.City) + "<br/>\n";
-            strMessage += "Province : " + HttpUtility.HtmlEncode(l.State) + "<br/>\n";
-            strMessage += "PostalCode : " + HttpUtility.HtmlEncode(l.PostalCode) + "<br/>\n";
-            strMessage += "Interest : " + HttpUtility.HtmlEncode(l.Interest) + "<br/>\n";
-            strMessage += "Product : " + HttpUtility.HtmlEncode(l.Product) + "<br/>\n";
-            strMessage += "ScheduleDate : " + HttpUtility.HtmlEncode(l.ScheduleDate) + "<br/>\n";
-            strMessage += "ScheudleTime : " + HttpUtility.HtmlEncode(l.ScheduleTime) + "<br/>\n";
-            strMessage += "ServiceRequestReason : " + HttpUtility.HtmlEncode(l.ServiceRequestReason) + "<br/>\n";
-            strMessage += "programName : " + HttpUtility.HtmlEncode(l.ProgramName) + "<br/>\n";
+            strMessage += "FirstName : " + HttpUtility.HtmlEncode(lead.FirstName) + "<br/>\n";
+            strMessage += "LastName : " + HttpUtility.HtmlEncode(lead.LastName) + "<br/>\n";
+            strMessage += "EmailAddress : " + HttpUtility.HtmlEncode(lead.EmailAddress) + "<br/>\n";
+            strMessage += "DigitalPlatformId : " + HttpUtility.HtmlEncode(lead.DigitalPlatformId) + "<br/>\n";
+            strMessage += "Phone : " + HttpUtility.HtmlEncode(lead.Phone) + "<br/>\n";
+            strMessage += "Address : " + HttpUtility.HtmlEncode(lead.Address) + "<br/>\n";
+            strMessage += "City : " + HttpUtility.HtmlEncode(lead.City) + "<br/>\n";
+            strMessage += "Province : " + HttpUtility.HtmlEncode(lead.State) + "<br/>\n";
+            strMessage += "PostalCode : " + HttpUtility.HtmlEncode(lead.PostalCode) + "<br/>\n";
+            strMessage += "Interest : " + HttpUtility.HtmlEncode(lead.Interest) + "<br/>\n";
+            strMessage += "Product : " + HttpUtility.HtmlEncode(lead.Product) + "<br/>\n";
+            strMessage += "ScheduleDate : " + HttpUtility.HtmlEncode(lead.ScheduleDate) + "<br/>\n";
+            strMessage += "ScheudleTime : " + HttpUtility.HtmlEncode(lead.ScheduleTime) + "<br/>\n";
+            strMessage += "ServiceRequestReason : " + HttpUtility.HtmlEncode(lead.ServiceRequestReason) + "<br/>\n";
+            strMessage += "programName : " + HttpUtility.HtmlEncode(lead.ProgramName) + "<br/>\n";
             strMessage += "DealerID : " + HttpUtility.HtmlEncode(strDealerID) + "<br/>\n";
-            strMessage += "VendorTrackingNumber : " + HttpUtility.HtmlEncode(l.VendorTrackingNumber) + "<br/>\n";
-            strMessage += "Comments : " + HttpUtility.HtmlEncode(l.Notes) + "<br/>\n";
-            strMessage += "Melmevik Lead ID : " + HttpUtility.HtmlEncode(l.MelmevikID) + "<br/>\n";
+            strMessage += "VendorTrackingNumber : " + HttpUtility.HtmlEncode(lead.VendorTrackingNumber) + "<br/>\n";
+            strMessage += "Comments : " + HttpUtility.HtmlEncode(lead.Notes) + "<br/>\n";
+            strMessage += "Melmevik Lead ID : " + HttpUtility.HtmlEncode(lead.MelmevikID) + "<br/>\n";
             strMessage += "LeadSource : tordador.melmevik.com<br/>\n";
 
             // "PROD" and "STG" use the caller's token; every other environment uses the dev API
@@ -85,7 +82,7 @@ namespace TordaDor
 
                 // Delivery failure never throws out of the constructor; BamRestSharp2 catches
                 // everything and returns false, which triggers the error e-mail below.
-                leadRep = this.BamRestSharp2(this.Token, this.BamEndPoint, l); 
+                leadRep = this.BamRestSharp2(this.Token, this.BamEndPoint, lead); 
 
                 if (!leadRep)
                 {
@@ -98,7 +95,7 @@ namespace TordaDor
             {
                 this.Token = ConfigurationManager.AppSettings["BamDevApiKey"];
 
-                leadRep = this.BamRestSharp2(this.Token, this.BamEndPoint, l);
+                leadRep = this.BamRestSharp2(this.Token, this.BamEndPoint, lead);
 
                 if (!leadRep)
                 {
@@ -115,7 +112,7 @@ namespace TordaDor
         /// </summary>
         public bool BamRestSharp2(string token, string endPoint, RequestData data)
         {
-            bool isTrue = false;
+            bool isSent = false;
 
             try
             {
@@ -154,7 +151,7 @@ namespace TordaDor
                 // failure gives empty content and falls through to the retry.
                 if (strResponse.Contains("uuid"))
                 {
-                    isTrue = true;
+                    isSent = true;
                     logger.Info(this.LeadGuid + " - TordaDor.Service_BAMv2WebserviceCall: BAM webservice worked: " + strResponse);
                 }
                 else
@@ -182,13 +179,13 @@ namespace TordaDor
 
                     if (strResponse2.Contains("uuid"))
                     {
-                        isTrue = true;
+                        isSent = true;
                         logger.Info(this.LeadGuid + " - TordaDor.Service_BAMv2WebserviceCall: BAM webservice worked 2: " + strResponse2);
                     }
                     else
                     {
                         logger.Info(this.LeadGuid + " - TordaDor.Service_BAMv2WebserviceCall: BAM webservice NOT worked 2: " + strResponse2);
-                        isTrue = false;
+                        isSent = false;
                     }
                 }
             }
@@ -196,17 +193,17 @@ namespace TordaDor
             {
                 // Only the message is logged; the stack trace and inner exception are dropped.
                 logger.Info(this.LeadGuid + " - TordaDor.Service_BAMv2WebserviceCall: BAM webservice FAILED - " + e.Message);
-                isTrue = false;
+                isSent = false;
             }
 
-            return isTrue;
+            return isSent;
         }
 
         /// <summary>
         /// Posts a fixed sample lead to the dev endpoint and writes the reply to the console; any
         /// exception is swallowed.
         /// </summary>
-        public void T()
+        public void PostSampleLead()
         {
             try
             {
@@ -230,9 +227,8 @@ namespace TordaDor
 
         /// <summary>
         /// Builds the lead JSON by string concatenation. Null or empty fields become "". Name and
-        /// notes first lose CR/LF pairs, form feeds, quotes and backslashes, and single line breaks
-        /// and tabs become spaces, so "Hi\r\nthere" becomes "Hithere" while "Hi\nthere" becomes "Hi
-        /// there".
+        /// notes lose form feeds, quotes and backslashes, and line breaks and tabs become spaces, a
+        /// CR/LF pair as one, so "Hi\r\nthere" and "Hi\nthere" both become "Hi there".
         /// </summary>
         private string PayLoad(RequestData lead)
         {
@@ -256,15 +252,6 @@ namespace TordaDor
             string strVendorTrNo = "";
             string strHttpReferrer = "https://tordador.melmevik.com";
             string strComments = "";
-            string strPName = "";
-            string strDigitalPlatformId = "";
-            string strSalesForceDealerId = "";
-            string strPostId = "";
-            string strOverallInfo = "";
-            string strScheduledDate = "";
-            string strScheduledTime = "";
-            string strServiceRequestReason = "";
-            string strVendorTrackingNumber = "";
 
             if (!string.IsNullOrEmpty(lead.FirstName))
             {
@@ -417,7 +404,7 @@ namespace TordaDor
         /// <summary>
         /// Returns a fixed sample JSON body and ignores its argument.
         /// </summary>
-        private string PayLoad2(RequestData leadRoot)
+        private string SamplePayLoad(RequestData leadRoot)
         {
             string strFullName = "Jane Sample";
             string strPhone = "555-010-0000";
