@@ -260,31 +260,31 @@ namespace TordaDor
         {
             try
             {
-                dynamic ajaxPostSubAccount = new ExpandoObject();
-                ajaxPostSubAccount.OwnerId = owner;
-                ajaxPostSubAccount.Subject = "Initial follow up - " + companyName;
-                ajaxPostSubAccount.Priority = "1-High";
-                ajaxPostSubAccount.Activity = "Task";
-                ajaxPostSubAccount.DelegatedBy = "Cull SysAdmin";
+                dynamic activity = new ExpandoObject();
+                activity.OwnerId = owner;
+                activity.Subject = "Initial follow up - " + companyName;
+                activity.Priority = "1-High";
+                activity.Activity = "Task";
+                activity.DelegatedBy = "Cull SysAdmin";
                 // The task is due one day after the current UTC date. For example, a call at 23:30
                 // UTC on the 1st gives a due date of the 2nd. The format is yyyy-MM-dd.
-                ajaxPostSubAccount.DueDate = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd");
-                ajaxPostSubAccount.Status = "In Progress";
-                ajaxPostSubAccount.CurrencyCode = "USD";
-                ajaxPostSubAccount.AccountName = accountName;
+                activity.DueDate = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd");
+                activity.Status = "In Progress";
+                activity.CurrencyCode = "USD";
+                activity.AccountName = accountName;
 
                 dynamic task = new ExpandoObject();
 
                 task.Activities = new List<ExpandoObject>();
         
-                task.Activities.Add(ajaxPostSubAccount as ExpandoObject);
+                task.Activities.Add(activity as ExpandoObject);
 
                 var jsonString = JsonConvert.SerializeObject(task as ExpandoObject);
 
                 string oracleRestUrl = Config.OracleRestUrl;
                 // leadLink is appended directly to the base URL, so it must be a path beginning
                 // with "/".
-                string getUrl = oracleRestUrl + leadLink + "/child/Activities";
+                string postUrl = oracleRestUrl + leadLink + "/child/Activities";
 
 
                 // These ServicePointManager settings are process-wide and affect every other
@@ -294,32 +294,32 @@ namespace TordaDor
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
 
-                var activityGetRequest = (HttpWebRequest)WebRequest.Create(getUrl);
-                activityGetRequest.Method = "POST";
-                activityGetRequest.ContentType = "application/vnd.oracle.adf.resource+json";
-                activityGetRequest.CookieContainer = new CookieContainer();
-                activityGetRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
-                activityGetRequest.CookieContainer.Add(this.jSessionCookie);
+                var activityPostRequest = (HttpWebRequest)WebRequest.Create(postUrl);
+                activityPostRequest.Method = "POST";
+                activityPostRequest.ContentType = "application/vnd.oracle.adf.resource+json";
+                activityPostRequest.CookieContainer = new CookieContainer();
+                activityPostRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
+                activityPostRequest.CookieContainer.Add(this.jSessionCookie);
 
                 Byte[] reqBytes = System.Text.Encoding.UTF8.GetBytes(jsonString);
-                activityGetRequest.ContentLength = reqBytes.Length;
+                activityPostRequest.ContentLength = reqBytes.Length;
 
-                using (Stream postStream = activityGetRequest.GetRequestStream())
+                using (Stream postStream = activityPostRequest.GetRequestStream())
                 {
                     postStream.Write(reqBytes, 0, reqBytes.Length);
                     postStream.Close();
                 }
 
-                var activityGetResponse = (HttpWebResponse)activityGetRequest.GetResponse();
+                var activityPostResponse = (HttpWebResponse)activityPostRequest.GetResponse();
                 // Only a 201 Created counts as success. GetResponse throws WebException on
                 // 4xx/5xx, which ends up in the catch below.
-                if (activityGetResponse.StatusCode == HttpStatusCode.Created)
+                if (activityPostResponse.StatusCode == HttpStatusCode.Created)
                 {
-                    Stream activityReceiveStream = activityGetResponse.GetResponseStream();
+                    Stream activityReceiveStream = activityPostResponse.GetResponseStream();
                     StreamReader activityReadStream = new StreamReader(activityReceiveStream);
                     string respJsonString = activityReadStream.ReadToEnd();
                 }
-                activityGetResponse.Close();
+                activityPostResponse.Close();
             }
             catch (Exception ex)
             {
@@ -352,15 +352,15 @@ namespace TordaDor
                 // FirstName='Smith' ; LastName='John'. With one token, the second part is null and
                 // concatenates as an empty value. A null name throws and returns null.
                 string [] fullName = name.Split(' ');
-                string lastName =  fullName[0].Trim();
-                string firstName = null;
+                string firstName =  fullName[0].Trim();
+                string lastName = null;
                 if(fullName.Length > 1)
                 { 
-                   firstName = fullName[1].Trim();
+                   lastName = fullName[1].Trim();
                 }
                 
                
-                string query = "FirstName='" + lastName + "' ; LastName='" + firstName +"'";
+                string query = "FirstName='" + firstName + "' ; LastName='" + lastName +"'";
                 string oracleRestUrl = Config.OracleRestUrl + "/OnDemand/user/Rest/latest/Users";
 
 
@@ -768,7 +768,6 @@ namespace TordaDor
         private StringBuilder GetErrorEmailContent(RequestData lead)
         {
             StringBuilder strBuilder = new StringBuilder();
-            strBuilder = new StringBuilder();
             string strId = "Contact_2ID : ";
             // Only this exact, case-sensitive RequestType string gets the Contact_3ID label. Every
             // other type is labelled Contact_2ID.
