@@ -1,18 +1,3 @@
-using System.ServiceModel;
-using System.ServiceModel.Channels;
-using System.Security.Cryptography.X509Certificates;
-
-
-using RestSharp;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-
-using NLog;
-
-using Renci.SshNet;
-using Renci.SshNet.Sftp;
-
-
 namespace TordaDor
 {
     /// <summary>
